@@ -59,7 +59,13 @@ static class PipeHost
                     else if (line == "stop") { Send(pipe, TypeControl, new[] { ControlStop }, 0, 1); }
                     else if (line.StartsWith("pcm "))
                     {
-                        var pcm = File.ReadAllBytes(line.Substring(4).Trim());
+                        byte[] pcm;
+                        try { pcm = File.ReadAllBytes(line.Substring(4).Trim()); }
+                        catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+                        {
+                            Console.Error.WriteLine("cannot read: " + e.Message);
+                            continue;
+                        }
                         for (int off = 0; off < pcm.Length; off += MaxPayloadBytes)
                         {
                             Send(pipe, TypePcm, pcm, off, Math.Min(MaxPayloadBytes, pcm.Length - off));
