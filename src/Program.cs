@@ -330,7 +330,7 @@ static class Relay
             var serialized = serializer.Deserialize<Dictionary<string, object>>(
                 File.ReadAllText(path, Encoding.UTF8));
             // The outer envelope carries NO secret: {"v":1,"blob":"<base64 of the DPAPI bytes>"}.
-            if (serialized == null || !VersionIs(serialized, 1)) { return null; }
+            if (serialized == null || !VersionIs(serialized, CredentialFileVersion)) { return null; }
             object blobObject;
             if (!serialized.TryGetValue("blob", out blobObject)) { return null; }
             // A blob that is present but not a string, such as a number or null, is rejected the
@@ -353,7 +353,7 @@ static class Relay
 
             var inner = serializer.Deserialize<Dictionary<string, object>>(innerString);
             if (inner == null) { return null; }
-            if (!VersionIs(inner, 1)) { return null; }
+            if (!VersionIs(inner, CredentialFileVersion)) { return null; }
             object tokenObject;
             if (!inner.TryGetValue("token", out tokenObject)) { return null; }
             object pipeObject;
