@@ -327,12 +327,12 @@ static class Relay
             }
             string path = Path.Combine(directory, CredentialBasename);
             var serializer = new JavaScriptSerializer();
-            var serialized = serializer.Deserialize<Dictionary<string, object>>(
+            var outer = serializer.Deserialize<Dictionary<string, object>>(
                 File.ReadAllText(path, Encoding.UTF8));
             // The outer envelope carries NO secret: {"v":1,"blob":"<base64 of the DPAPI bytes>"}.
-            if (serialized == null || !VersionIs(serialized, CredentialFileVersion)) { return null; }
+            if (outer == null || !VersionIs(outer, CredentialFileVersion)) { return null; }
             object blobObject;
-            if (!serialized.TryGetValue("blob", out blobObject)) { return null; }
+            if (!outer.TryGetValue("blob", out blobObject)) { return null; }
             // A blob that is present but not a string, such as a number or null, is rejected the
             // same as a missing one.
             var blobString = blobObject as string;
