@@ -256,11 +256,11 @@ static class Relay
                     byte code = acc[payload];
                     if (code == ControlStart)
                     {
-                        EmitLiteral(stdout, "{\"t\":\"start\"}");
+                        EmitMessage(stdout, "{\"t\":\"start\"}");
                     }
                     else if (code == ControlStop)
                     {
-                        EmitLiteral(stdout, "{\"t\":\"stop\"}");
+                        EmitMessage(stdout, "{\"t\":\"stop\"}");
                     }
                 }
                 else
@@ -290,11 +290,11 @@ static class Relay
         // Base64 output holds no quotes or backslashes, so concatenating it into the JSON string
         // needs no escaping.
         var json = "{\"t\":\"pcm\",\"d\":\"" + Convert.ToBase64String(buf, offset, count) + "\"}";
-        EmitLiteral(stdout, json);
+        EmitMessage(stdout, json);
     }
 
     // A 4-byte native-endian length, then exactly that many UTF-8 bytes, then flush.
-    static void EmitLiteral(Stream stdout, string json)
+    static void EmitMessage(Stream stdout, string json)
     {
         var body = Encoding.UTF8.GetBytes(json);
         // The prefix counts UTF-8 bytes, not characters, and excludes the 4 prefix bytes
@@ -441,15 +441,15 @@ static class Relay
 
     // Writes a diagnostic line to stderr; stdout carries only relayed messages.
     // A line identical to the previous one is not repeated.
-    static void Note(string literal)
+    static void Note(string message)
     {
         // Repeated retries produce the same note every cycle. Only a change of message is printed,
         // so stderr is not flooded while waiting.
-        if (lastNote == literal) { return; }
-        lastNote = literal;
+        if (lastNote == message) { return; }
+        lastNote = message;
         try
         {
-            Console.Error.WriteLine("zenvevik-relay: " + literal);
+            Console.Error.WriteLine("zenvevik-relay: " + message);
         }
         catch (IOException) { }
         catch (ObjectDisposedException) { }
